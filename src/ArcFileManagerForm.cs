@@ -130,7 +130,7 @@ namespace ArcRemote.Standalone
             btnOpenFolder.FlatAppearance.BorderSize = 0;
             btnOpenFolder.Click += (s, e) =>
             {
-                try { Process.Start(ArcRemoteForm.GetIncomingTransfersFolder()); }
+                try { ArcRemoteForm.OpenWithDefaultProgram(ArcRemoteForm.GetIncomingTransfersFolder()); }
                 catch { }
             };
             pnlToolbar.Controls.Add(btnOpenFolder);
@@ -151,7 +151,7 @@ namespace ArcRemote.Standalone
             pnlToolbar.Controls.Add(btnLog);
 
             // Bottom Progress Panel
-            var pnlBottom = new Panel { Dock = DockStyle.Bottom, Height = 85, BackColor = Color.FromArgb(30, 41, 59), Padding = new Padding(16, 10, 16, 10) };
+            var pnlBottom = new Panel { Dock = DockStyle.Bottom, Width = this.ClientSize.Width, Height = 85, BackColor = Color.FromArgb(30, 41, 59), Padding = new Padding(16, 10, 16, 10) };
             
             lblCurrentStatus = new Label 
             { 
