@@ -2,11 +2,8 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Collections.Specialized;
-using System.Diagnostics;
-using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
-using System.Collections.Generic;
 
 namespace ArcRemote.Standalone
 {
