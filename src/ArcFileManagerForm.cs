@@ -304,7 +304,7 @@ namespace ArcRemote.Standalone
             }
 
             ArcRemoteForm.SendFilesOverNetwork(paths, wsSender, 
-                new Action<string, long, long, int, double>((name, sent, total, pct, speed) =>
+                (name, sent, total, pct, speed) =>
                 {
                     // Progress callbacks may arrive off the UI thread. They are dropped once the
                     // form is disposed, and otherwise marshalled with BeginInvoke so the sender
@@ -330,8 +330,8 @@ namespace ArcRemote.Standalone
                             }
                         }
                     }));
-                }),
-                new Action<string, bool>((name, ok) =>
+                },
+                (name, ok) =>
                 {
                     // The completion callback follows the same dispose check and UI-thread
                     // marshalling as progress.
@@ -363,7 +363,7 @@ namespace ArcRemote.Standalone
                             }
                         }
                     }));
-                }),
+                },
                 currentCts.Token
             );
         }
